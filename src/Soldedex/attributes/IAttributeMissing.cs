@@ -1,6 +1,7 @@
 using Soldedex.attributes;
 using Soldedex.json.tokenizers;
 using Soldedex.utils;
+using Soldedex.utils.localization;
 using JsonFx.Model;
 using JsonFx.Serialization;
 using JsonFx.Serialization.GraphCycles;
