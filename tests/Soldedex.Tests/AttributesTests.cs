@@ -1,6 +1,7 @@
 using Attributes;
 using Soldedex.attributes;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -119,7 +120,7 @@ namespace Soldedex.Tests
         }
 
         [Fact]
-        public void ReplaceWithResetsAndCloneSharesNoAttribute()
+        public void ReplaceWithResetsAndOnlyTheListConstructorSharesAttributes()
         {
             var attributes = new MutableAttributes(new IAttribute[] { CoreAttributes.ScreenName.Factory("x") }.AsEnumerable());
             MutableAttributes clone = attributes.Clone();
@@ -130,6 +131,9 @@ namespace Soldedex.Tests
 
             Assert.Equal("x", clone.GetAttribute(CoreAttributes.ScreenName).Value);
             Assert.NotSame(attributes.GetAttribute(CoreAttributes.ScreenName), clone.GetAttribute(CoreAttributes.ScreenName));
+
+            MutableAttribute<string> shared = CoreAttributes.ScreenName.Factory("x");
+            Assert.Same(shared, new MutableAttributes(new List<IMutableAttribute> { shared }).GetAttribute(shared.Name));
         }
 
         [DoesNotUseComPort, SingleInstanceMeter]
