@@ -55,8 +55,7 @@ namespace Soldedex.attributes
                         throw new DwdModelAnalysisException(targetType, string.Format("Unexpected token: {0}", token));
                     }
 
-                    var tokenName = token.Name;
-                    switch (tokenName)
+                    switch (token.Name)
                     {
                         case "name":
                             token = tokens.Pop();
@@ -129,11 +128,9 @@ namespace Soldedex.attributes
                 tokens.Pop();
 
                 // An unknown key yields the shared placeholder, and any values read are dropped.
-                IAttribute attribute = definition != null
+                result = definition != null
                     ? definition.Factory(value, originalValue, modValue)
                     : MissingAttributes.GetAttribute(name);
-
-                result = attribute;
                 return true;
             }
 
@@ -150,7 +147,7 @@ namespace Soldedex.attributes
     public sealed class IAttributeTokenizer : DwdTypeTokenizer
     {
         public IAttributeTokenizer()
-            : base(new[] { typeof(IAttribute), typeof(IMutableAttribute), (typeof(MutableAttribute<>)), typeof(ReadOnlyAttribute), typeof(ReadOnlyAttribute<>) })
+            : base(new[] { typeof(IAttribute), typeof(IMutableAttribute), typeof(MutableAttribute<>), typeof(ReadOnlyAttribute), typeof(ReadOnlyAttribute<>) })
         {
         }
 

@@ -343,7 +343,7 @@ namespace Soldedex.attributes
                 }
                 else
                 {
-                    throw new ArgumentException("Attribute ValueType for  " + (typeof(V)) + " does not match: " + other.GetType());
+                    throw new ArgumentException("Attribute ValueType for  " + typeof(V) + " does not match: " + other.GetType());
                 }
             }
         }
