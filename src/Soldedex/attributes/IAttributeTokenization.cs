@@ -72,7 +72,7 @@ namespace Soldedex.attributes
                                 //do not evaluate the Dictionary object entity to our complex type
                                 //but go through until I reach the end, since there is not one
                                 //found object, if property is value, modValue or originalValue
-                                var nestedType = 0;
+                                var nestedDepth = 0;
                                 var isNested = true;
 
                                 while (isNested)
@@ -81,15 +81,15 @@ namespace Soldedex.attributes
                                     {
                                         //increment the nested count by 1
                                         case ModelTokenType.ObjectBegin:
-                                            ++nestedType;
+                                            ++nestedDepth;
                                             tokens.Pop();
                                             break;
 
                                         case ModelTokenType.ObjectEnd:
                                             //if we have at least 1 nested object, then decrement by 1
-                                            if (nestedType > 0)
+                                            if (nestedDepth > 0)
                                             {
-                                                --nestedType;
+                                                --nestedDepth;
                                                 tokens.Pop();
                                             }
                                             else
